@@ -89,9 +89,9 @@ public sealed class ZeroDalTests : IDisposable
     {
         var services = new ServiceCollection().AddLogging().AddLocalization();
         services.AddDbContext<AsZeroDbContext>(UseTestDatabase);
-#pragma warning disable CS0618
+#pragma warning disable CS0612
         services.AddFenbeRenZeroDal(o => o.UseSqlite("Data Source=unused.db"));
-#pragma warning restore CS0618
+#pragma warning restore CS0612
         using var provider = services.BuildServiceProvider();
         using var scope = provider.CreateScope();
 
