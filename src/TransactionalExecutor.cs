@@ -19,9 +19,6 @@ internal class TransactionalExecutor<TDbContext> : ITransactionalExecutor where 
     /// </summary>
     public Task<FSharpResult<TOk, TErr>> ExecuteAsync<TOk, TErr>(Func<Task<FSharpResult<TOk, TErr>>> func)
     {
-        return _dbContext.ExecuteInTransationAsync(async () =>
-        {
-            return await func();
-        });
+        return _dbContext.ExecuteInTransationAsync(func);
     }
 }
