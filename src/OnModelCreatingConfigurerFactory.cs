@@ -14,13 +14,11 @@ public static class OnModelCreatingConfigurerFactory
     where TEntity : class
     where TEntityTypeConfig : IEntityTypeConfiguration<TEntity>
     {
-        var d = new DbContextOnModelCreatingConfigurer(priority, mb =>
+        return new DbContextOnModelCreatingConfigurer(priority, mb =>
         {
             mb.ApplyConfiguration(configFactory());
         },
         typeof(TDbContext));
-
-        return d;
     }
 
     /// <summary>
